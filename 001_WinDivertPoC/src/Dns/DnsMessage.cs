@@ -11,6 +11,15 @@ namespace WinDivertPoC.Dns;
 /// </summary>
 internal static class DnsMessage
 {
+    internal const ushort ClassInternet = 1;
+    internal const ushort TypeAAAA = 28;
+
+    internal static class ResponseCode
+    {
+        internal const ushort NoError = 0;
+        internal const ushort ServerFailure = 2;
+    }
+
     internal readonly record struct Question(string Domain, ushort Type, ushort Class, int End);
 
     internal static bool TryReadQuestion(ReadOnlySpan<byte> query, out Question question)

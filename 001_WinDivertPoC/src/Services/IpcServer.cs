@@ -350,7 +350,7 @@ namespace WinDivertPoC.Services
                         return "FAIL InvalidName";
                         
                     case "GET_STATS":
-                        return $"{Interlocked.Read(ref _state.TotalUploadBytes)}|{Interlocked.Read(ref _state.TotalDownloadBytes)}";
+                        return $"{Interlocked.Read(ref _state.TotalDownloadBytes)}|{Interlocked.Read(ref _state.TotalUploadBytes)}";
                         
                     case "PING":
                         return "PONG";
@@ -467,8 +467,8 @@ namespace WinDivertPoC.Services
                             _state.InvalidatePortCaches();
                             _state.ConnectionMap.Clear();
                             // 强制关闭现有连接，让客户端用新规则重新建链。
-                            var closed = _state.Listener?.KillAllConnections() ?? 0;
-                            Logger.Info($"[IPC] GlobalProxyEnabled = {val}; reason={(val ? "GLOBAL_PROXY_ON" : "GLOBAL_PROXY_OFF")}; cleared caches; closed={closed}");
+                            var closedConnections = _state.Listener?.KillAllConnections() ?? 0;
+                            Logger.Info($"[IPC] GlobalProxyEnabled = {val}; reason={(val ? "GLOBAL_PROXY_ON" : "GLOBAL_PROXY_OFF")}; cleared caches; closed={closedConnections}");
                             return "OK";
                         }
                         return "FAIL InvalidParams";

@@ -1,0 +1,3 @@
+namespace WinDivertPoC.Utils;
+
+public enum LogLevel { Debug, Info, Warn, Error }

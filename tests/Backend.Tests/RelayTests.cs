@@ -1,0 +1,105 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using WinDivertPoC;
+using WinDivertPoC.Config;
+
+namespace Backend.Tests;
+
+public class RelayTests
+{
+    /// <summary>0 when the listener closes or resets the connection.</summary>
+    private static async Task<int> ConnectAndRead(TcpClient client, int port)
+    {
+        var buffer = new byte[64];
+        try
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            using var cts = new CancellationTokenSource(3000);
+            return await client.GetStream().ReadAsync(buffer, cts.Token);
+        }
+        catch (Exception ex) when (ex is IOException or SocketException) { return 0; }
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("alice")]
+    public async Task Captured_session_round_trips_through_socks5_upstream(string? user)
+    {
+        using var echo = new EchoServer();
+        using var socks = new Socks5TestServer { Target = echo.EndPoint, User = user, Pass = user == null ? null : "secret" };
+        int port = TestConfig.FreePort();
+        TestConfig.Load($$"""{"MagicIp":"127.0.0.1","LocalPort":{{port}}}""");
+        var state = new ProxyState();
+        var listener = new LocalProxyListener(port, state);
+        _ = listener.StartAsync();
+        try
+        {
+            using var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var source = (IPEndPoint)client.Client.LocalEndPoint!;
+            state.ConnectionMap[source.Port] = new ConnectionSession
+            {
+                Source = source,
+                Target = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 80),
+                UpstreamProxy = new ProxyRule { Host = "127.0.0.1", Port = socks.Port, Username = user, Password = user == null ? null : "secret" },
+                HasCapturedContext = true
+            };
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            var first = Encoding.ASCII.GetBytes("GET /index.html HTTP/1.1\r\nHost: example.test\r\n\r\n");
+            await stream.WriteAsync(first);
+            var echoed = await Socks5TestServer.Read(stream, first.Length);
+            Assert.Equal(first, echoed);
+            var more = Encoding.ASCII.GetBytes("second chunk");
+            await stream.WriteAsync(more);
+            Assert.Equal(more, await Socks5TestServer.Read(stream, more.Length));
+
+            Assert.Equal("127.0.0.1:80", socks.LastRequest);
+            long total = first.Length + more.Length;
+            for (int i = 0; i < 100 && Interlocked.Read(ref state.TotalDownloadBytes) < total; i++) await Task.Delay(20);
+            Assert.Equal(total, Interlocked.Read(ref state.TotalUploadBytes));
+            Assert.Equal(total, Interlocked.Read(ref state.TotalDownloadBytes));
+            Assert.Equal(ConnectionSession.LifecycleActive, state.ConnectionMap[source.Port].Lifecycle);
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public async Task Listener_refuses_foreign_source_and_unknown_port()
+    {
+        int port = TestConfig.FreePort();
+        TestConfig.Load($$"""{"MagicIp":"127.0.0.1","LocalPort":{{port}}}""");
+        var state = new ProxyState();
+        var listener = new LocalProxyListener(port, state);
+        _ = listener.StartAsync();
+        try
+        {
+            using var foreign = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+            var foreignSource = (IPEndPoint)foreign.Client.LocalEndPoint!;
+            state.ConnectionMap[foreignSource.Port] = new ConnectionSession
+            { Source = foreignSource, Target = new IPEndPoint(IPAddress.Loopback, 9), HasCapturedContext = true };
+            Assert.Equal(0, await ConnectAndRead(foreign, port));
+            Assert.Equal(0, state.ConnectionMap[foreignSource.Port].Lifecycle);
+
+            using var unknown = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Assert.Equal(0, await ConnectAndRead(unknown, port));
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public async Task Socks5Client_returns_null_on_refused_auth_or_connect()
+    {
+        using var echo = new EchoServer();
+        using var socks = new Socks5TestServer { Target = echo.EndPoint, User = "alice", Pass = "secret" };
+        Assert.Null(await new Socks5Client("127.0.0.1", socks.Port, "alice", "wrong").ConnectAsync("example.test", 80));
+        Assert.Equal(0, socks.Connects);
+
+        using var ok = await new Socks5Client("127.0.0.1", socks.Port, "alice", "secret").ConnectAsync("example.test", 80);
+        Assert.NotNull(ok);
+        Assert.Equal("example.test:80", socks.LastRequest);
+
+        socks.RefuseConnect = true;
+        Assert.Null(await new Socks5Client("127.0.0.1", socks.Port, "alice", "secret").ConnectAsync("example.test", 80));
+    }
+}
