@@ -12,7 +12,7 @@ namespace MProcessClient.Services;
 /// </summary>
 public class IpcService
 {
-    private const string PipeName = "PelviLinProcessProxyPipe";
+    private const string PipeName = "TorveToPipe";
     private const string BackendExecutable = "PelviLinProcessProxy.exe";
     private const string BackendProcessName = "PelviLinProcessProxy";
 
