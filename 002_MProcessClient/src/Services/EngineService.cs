@@ -448,7 +448,7 @@ namespace MProcessClient.Services
             }
 
             // 停止进程（后端负责停止WinDivert）
-            bool stopped = await _ipcService.StopBackendAsync(waitMs: 4000, lastResortKill: true);
+            bool stopped = await _ipcService.StopBackendAsync(timeoutMs: 4000, killOnTimeout: true);
             await Task.Delay(500);
 
             // 清理 DNS 缓存（加速引擎停止后，DNS 缓存中可能有错误解析结果）
@@ -596,7 +596,7 @@ namespace MProcessClient.Services
             {
                 // This blocks the calling thread until the stop completes or gives up. Failures
                 // are logged, not thrown.
-                _ipcService.StopBackendAsync(waitMs: 4000, lastResortKill: true)
+                _ipcService.StopBackendAsync(timeoutMs: 4000, killOnTimeout: true)
                     .GetAwaiter()
                     .GetResult();
             }

@@ -211,7 +211,7 @@ public class TrayIconManager : IDisposable
             // The submenu is rebuilt from scratch each time so it never lists stale processes. An
             // empty list shows a disabled placeholder instead.
             processesParentItem.DropDownItems.Clear();
-            var accelerated = _viewModel.ProcessLibrary.Where(p => p.IsAccelerated).ToList();
+            var accelerated = _viewModel.ProcessLibrary.Where(p => p.IsAccelerating).ToList();
             if (accelerated.Any())
             {
                 foreach (var proc in accelerated)

@@ -31,10 +31,10 @@ namespace MProcessClient.Views
             _isDeep = isDeep;
             _testHost = testHost;
 
-            InfoAddress.Text = $"{proxy.Host}:{proxy.Port}";
+            InfoAddress.Text = $"{proxy.ProxyHost}:{proxy.ProxyPort}";
             InfoType.Text = "SOCKS5";
-            InfoAuth.Text = string.IsNullOrEmpty(proxy.Username) ? "无需认证" : $"{proxy.Username} / ******";
-            SubtitleText.Text = $"{proxy.Host}:{proxy.Port}";
+            InfoAuth.Text = string.IsNullOrEmpty(proxy.ProxyUser) ? "无需认证" : $"{proxy.ProxyUser} / ******";
+            SubtitleText.Text = $"{proxy.ProxyHost}:{proxy.ProxyPort}";
 
             if (isDeep)
             {

@@ -58,7 +58,7 @@ namespace MProcessClient.Views
 
                 // A forced update starts whatever the user picked. Without a MainWindow, the
                 // download URL is opened with the shell's default handler.
-                if (info.ForceUpdate || dialog.Result == UpdateDialogResult.Yes)
+                if (info.ForceUpdate || dialog.Result == UpdateDialogResult.Update)
                 {
                     if (System.Windows.Application.Current.MainWindow is MainWindow mainWindow)
                         await mainWindow.StartUpdateAsync(info, info.ForceUpdate);
