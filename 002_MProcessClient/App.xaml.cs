@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MProcessClient;
+
+public partial class App : Application
+{
+}
