@@ -314,6 +314,4 @@ public partial class MainWindowViewModel : ObservableObject
             new ObservableCollection<RunningProcess>(_sync.AllProcesses), ProcessLibrary);
         await Task.Run(_engine.CleanExit);
     }
-
-    public void CleanExit() => _engine.CleanExit();
 }
