@@ -135,8 +135,7 @@ internal static class NativeMethods
             var table = Marshal.AllocHGlobal(size);
             try
             {
-                int needed = size;
-                uint result = read(table, needed);
+                uint result = read(table, size);
                 if (result == ERROR_INSUFFICIENT_BUFFER) continue;
                 if (result != 0) throw new Win32Exception((int)result);
                 int count = Marshal.ReadInt32(table);

@@ -2,12 +2,22 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using WinDivertPoC;
-using WinDivertPoC.Config;
 
 namespace Backend.Tests;
 
 public class RelayTests
 {
+    /// <summary>A listener on a free port, with the magic IP pointed at 127.0.0.1 by a loaded config.</summary>
+    private static (ProxyState, LocalProxyListener, int) StartListener()
+    {
+        int port = TestConfig.FreePort();
+        TestConfig.Load($$"""{"MagicIp":"127.0.0.1","LocalPort":{{port}}}""");
+        var state = new ProxyState();
+        var listener = new LocalProxyListener(port, state);
+        _ = listener.StartAsync();
+        return (state, listener, port);
+    }
+
     /// <summary>0 when the listener closes or resets the connection.</summary>
     private static async Task<int> ConnectAndRead(TcpClient client, int port)
     {
@@ -28,11 +38,7 @@ public class RelayTests
     {
         using var echo = new EchoServer();
         using var socks = new Socks5TestServer { Target = echo.EndPoint, User = user, Pass = user == null ? null : "secret" };
-        int port = TestConfig.FreePort();
-        TestConfig.Load($$"""{"MagicIp":"127.0.0.1","LocalPort":{{port}}}""");
-        var state = new ProxyState();
-        var listener = new LocalProxyListener(port, state);
-        _ = listener.StartAsync();
+        var (state, listener, port) = StartListener();
         try
         {
             using var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -67,11 +73,7 @@ public class RelayTests
     [Fact]
     public async Task Listener_refuses_foreign_source_and_unknown_port()
     {
-        int port = TestConfig.FreePort();
-        TestConfig.Load($$"""{"MagicIp":"127.0.0.1","LocalPort":{{port}}}""");
-        var state = new ProxyState();
-        var listener = new LocalProxyListener(port, state);
-        _ = listener.StartAsync();
+        var (state, listener, port) = StartListener();
         try
         {
             using var foreign = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
