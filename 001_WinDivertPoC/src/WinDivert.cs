@@ -3,12 +3,13 @@ using System.Runtime.InteropServices;
 namespace WinDivertPoC;
 
 /// <summary>
-/// WinDivert 2.x P/Invoke. Windows loads WinDivert.dll (with WinDivert64.sys beside it); other
-/// systems load libWinDivert.so, the stand-in in stubs/WinDivert.
+/// WinDivert 2.x P/Invoke, loaded from the drivers folder beside the exe, as the client lays it out:
+/// Windows loads drivers\WinDivert.dll (with WinDivert64.sys beside it); other systems load
+/// drivers/WinDivert.so, the stand-in in stubs/WinDivert.
 /// </summary>
 public static class WinDivert
 {
-    private const string Library = "WinDivert";
+    private const string Library = "drivers/WinDivert";
 
     public enum WinDivertLayer
     {

@@ -12,7 +12,7 @@
  *   the packet.
  * - WinDivertClose wakes a blocked Recv, which then fails with error 6 (invalid handle).
  * - WinDivertHelperCalcChecksums recomputes the IPv4 header, TCP and UDP checksums.
- * Build: gcc -shared -fPIC -o libWinDivert.so windivert.c
+ * Build: gcc -shared -fPIC -o drivers/WinDivert.so windivert.c
  */
 #include <arpa/inet.h>
 #include <errno.h>

@@ -165,7 +165,7 @@ namespace WinDivertPoC.Services
             }
         }
 
-        private async Task<string> HandleCommand(string command, CancellationToken token)
+        internal async Task<string> HandleCommand(string command, CancellationToken token)
         {
             try
             {
@@ -326,7 +326,7 @@ namespace WinDivertPoC.Services
                     case "ADD_NAME":
                         if (parts.Length > 1)
                         {
-                            var processName = parts[1];
+                            var processName = command.TrimStart()[parts[0].Length..].Trim();
                             if (!string.IsNullOrWhiteSpace(processName))
                             {
                                 _ruleManager.AddRule(processName);
@@ -339,7 +339,7 @@ namespace WinDivertPoC.Services
                     case "REMOVE_NAME":
                         if (parts.Length > 1)
                         {
-                            var processName = parts[1];
+                            var processName = command.TrimStart()[parts[0].Length..].Trim();
                             if (!string.IsNullOrWhiteSpace(processName))
                             {
                                 _ruleManager.RemoveRule(processName);
