@@ -100,7 +100,7 @@ public partial class MainWindowViewModel : ObservableObject
         foreach (var conflict in ConflictDetector.DetectConflicts())
             AddLog($"[冲突] {ConflictDetector.GetTypeName(conflict.Type)} {conflict.Name} ({conflict.ProcessName}): {conflict.Suggestion}");
         var portOwner = ConflictDetector.DetectPortConflict(BackendLocalPort);
-        if (portOwner != null) AddLog($"[冲突] 端口 {BackendLocalPort} 被 {portOwner} 占用");
+        if (portOwner != null) AddLog($"[冲突] {portOwner}");
 
         ProcessLibrary = _library.LoadProcessLibrary();
         OnPropertyChanged(nameof(ProcessLibrary));
@@ -121,7 +121,7 @@ public partial class MainWindowViewModel : ObservableObject
         try
         {
             var changed = _engine.LoadAvailableProxiesIfChanged();
-            if (changed != null) AvailableProxies = changed;
+            if (changed != null) ReloadProxies(changed);
             var result = await _sync.RefreshProcessesAsync(_engine, AvailableProxies, ProcessLibrary, _isExiting);
             if (_isExiting) return;
             ProcessGroups.Clear();
@@ -204,6 +204,8 @@ public partial class MainWindowViewModel : ObservableObject
             ProxyConfig = SelectedProxy,
             AutoAccelerate = item.AutoAccelerate
         }, ProcessLibrary);
+        // The process sync sends the proxy stored under this key to the backend.
+        if (SelectedProxy != null) ProxyAssignmentStore.Instance.SetAssignment($"proc:{item.ProcessName}", SelectedProxy);
     }
 
     [RelayCommand]
@@ -249,12 +251,21 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var window = new ProxyManagerWindow { Owner = Application.Current.MainWindow };
         bool chosen = window.ShowDialog() == true;
-        AvailableProxies = _engine.LoadAvailableProxies();
+        ReloadProxies(_engine.LoadAvailableProxies());
         if (chosen && window.DataContext is ProxyManagerViewModel { ResultProxy: { } proxy })
         {
             SelectedProxy = AvailableProxies.FirstOrDefault(p => p.ProxyHost == proxy.ProxyHost && p.ProxyPort == proxy.ProxyPort) ?? proxy;
             await ApplyProxy(proxy);
         }
+    }
+
+    /// <summary>Replaces the pool and keeps the chosen proxy (same host and port), which the ComboBox clears.</summary>
+    private void ReloadProxies(ObservableCollection<ProxyConfig> proxies)
+    {
+        var selected = SelectedProxy;
+        AvailableProxies = proxies;
+        SelectedProxy = selected == null ? null
+            : proxies.FirstOrDefault(p => p.ProxyHost == selected.ProxyHost && p.ProxyPort == selected.ProxyPort);
     }
 
     // ── Kill switch, global proxy, engine ──
