@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http.Headers;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 
@@ -131,7 +130,8 @@ public sealed class UpdateInstallService
     }
 
     /// <summary>
-    /// Restart order is the launcher in the root, then bin\BelvoVik.exe, then the entry assembly.
+    /// Restart order is the launcher in the root, then bin\BelvoVik.exe, then this executable
+    /// (BelvoVik.exe).
     /// The result can be an empty string.
     /// </summary>
     private static string ResolveRestartExecutable(string installRoot)
@@ -148,7 +148,7 @@ public sealed class UpdateInstallService
             return direct;
         }
 
-        return Assembly.GetEntryAssembly()?.Location ?? string.Empty;
+        return Environment.ProcessPath ?? string.Empty;
     }
 
     private static string Quote(string value)
