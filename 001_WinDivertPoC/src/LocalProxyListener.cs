@@ -475,8 +475,10 @@ public class LocalProxyListener
                 return;
             }
             
-            // Download finishing first is normal at upstream EOF. The other half gets up to 30 s
-            // to drain before both sockets are closed anyway.
+            // Download finishing first is normal at upstream EOF: the browser gets FIN for it. The
+            // other half gets up to 30 s to drain before both sockets are closed anyway.
+            if (downloadFirst)
+                try { browserClient.Client.Shutdown(SocketShutdown.Send); } catch { }
             Task graceTimeout = Task.Delay(30_000);
             if (await Task.WhenAny(other, graceTimeout) == graceTimeout)
                 Logger.Warn($"[Loc] 等待另一半超时30s，强制关闭: {targetHost}:{targetPort} SrcPort={srcPort}");

@@ -116,14 +116,15 @@ namespace WinDivertPoC
             _dnsBootstrap.StopAsync();
             Socks5DnsForwarder.ClearCaches();
 
-            // -1 is INVALID_HANDLE_VALUE from a failed open.
-            if (_handle != IntPtr.Zero && _handle != new IntPtr(-1))
+            // -1 is INVALID_HANDLE_VALUE from a failed open. The handle is taken from the field
+            // once, so Stop and the capture loop's finally never both close it.
+            var handle = Interlocked.Exchange(ref _handle, IntPtr.Zero);
+            if (handle != IntPtr.Zero && handle != new IntPtr(-1))
             {
                 // 主动关闭句柄会触发 Recv 返回错误，循环机制会处理
                 try 
                 {
-                    WinDivert.WinDivertClose(_handle);
-                    _handle = IntPtr.Zero;
+                    WinDivert.WinDivertClose(handle);
                 }
                 catch { }
             }
@@ -311,10 +312,10 @@ namespace WinDivertPoC
             {
                 // 保证无论循环因何种原因断开，都能释放非托管内存
                 Marshal.FreeHGlobal(packetBuffer);
-                if (_handle != IntPtr.Zero)
+                var handle = Interlocked.Exchange(ref _handle, IntPtr.Zero);
+                if (handle != IntPtr.Zero)
                 {
-                    WinDivert.WinDivertClose(_handle);
-                    _handle = IntPtr.Zero;
+                    WinDivert.WinDivertClose(handle);
                 }
             }
         }

@@ -222,10 +222,11 @@ public sealed class ProcessOwnershipCache : IDisposable
         {
             try
             {
-                // The DNS client PID is re-read at most once every 5000 ms.
+                // The DNS client PID is re-read at most once every 5000 ms; a failed read keeps the
+                // last one and does not hold up the snapshot.
                 if (_clock() >= _dnsClientRefreshAt)
                 {
-                    Volatile.Write(ref _dnsClientPid, _readDnsClientPid());
+                    try { Volatile.Write(ref _dnsClientPid, _readDnsClientPid()); } catch { }
                     _dnsClientRefreshAt = _clock() + 5000;
                 }
                 RefreshSnapshot();

@@ -171,4 +171,16 @@ public class OwnershipTests
         Interlocked.Add(ref _now, 1001);
         Assert.Equal("leidian1", (await Resolve()).InstanceId);
     }
+
+    [Fact]
+    public async Task Snapshot_is_kept_when_the_dns_client_pid_read_fails()
+    {
+        var local = IPAddress.Parse("10.0.0.2");
+        using var cache = new ProcessOwnershipCache(() => ([new(local, 4000, IPAddress.Parse("203.0.113.5"), 443, 11)], []),
+            pid => new ProcessIdentity(pid, 500, "p.exe"), _ => "", () => Interlocked.Read(ref _now),
+            () => throw new UnauthorizedAccessException());
+        cache.Start();
+        await Task.Delay(300);
+        Assert.True(cache.TryGetTcpOwner(local, 4000, IPAddress.Parse("203.0.113.5"), 443, out _));
+    }
 }

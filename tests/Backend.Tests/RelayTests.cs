@@ -18,6 +18,20 @@ public class RelayTests
         return (state, listener, port);
     }
 
+    /// <summary>Enters the client's flow as captured, to 127.0.0.1:80 through the given upstream.</summary>
+    private static IPEndPoint Capture(ProxyState state, TcpClient client, ProxyRule upstream)
+    {
+        var source = (IPEndPoint)client.Client.LocalEndPoint!;
+        state.ConnectionMap[source.Port] = new ConnectionSession
+        {
+            Source = source,
+            Target = new IPEndPoint(IPAddress.Loopback, 80),
+            UpstreamProxy = upstream,
+            HasCapturedContext = true
+        };
+        return source;
+    }
+
     /// <summary>0 when the listener closes or resets the connection.</summary>
     private static async Task<int> ConnectAndRead(TcpClient client, int port)
     {
@@ -42,14 +56,8 @@ public class RelayTests
         try
         {
             using var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            var source = (IPEndPoint)client.Client.LocalEndPoint!;
-            state.ConnectionMap[source.Port] = new ConnectionSession
-            {
-                Source = source,
-                Target = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 80),
-                UpstreamProxy = new ProxyRule { Host = "127.0.0.1", Port = socks.Port, Username = user, Password = user == null ? null : "secret" },
-                HasCapturedContext = true
-            };
+            var source = Capture(state, client,
+                new ProxyRule { Host = "127.0.0.1", Port = socks.Port, Username = user, Password = user == null ? null : "secret" });
             await client.ConnectAsync(IPAddress.Loopback, port);
             var stream = client.GetStream();
             var first = Encoding.ASCII.GetBytes("GET /index.html HTTP/1.1\r\nHost: example.test\r\n\r\n");
@@ -68,6 +76,32 @@ public class RelayTests
             Assert.Equal(ConnectionSession.LifecycleActive, state.ConnectionMap[source.Port].Lifecycle);
         }
         finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public async Task Upstream_close_after_its_response_reaches_the_browser_as_eof()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            using var upstream = await server.AcceptTcpClientAsync();
+            await upstream.GetStream().WriteAsync(Encoding.ASCII.GetBytes("response"));
+        });
+        using var socks = new Socks5TestServer { Target = (IPEndPoint)server.LocalEndpoint };
+        var (state, listener, port) = StartListener();
+        try
+        {
+            using var client = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Capture(state, client, new ProxyRule { Host = "127.0.0.1", Port = socks.Port });
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\n\r\n"));
+            Assert.Equal("response", Encoding.ASCII.GetString(await Socks5TestServer.Read(stream, 8)));
+            using var cts = new CancellationTokenSource(5000);
+            Assert.Equal(0, await stream.ReadAsync(new byte[16], cts.Token));
+        }
+        finally { listener.Stop(); server.Stop(); }
     }
 
     [Fact]

@@ -174,5 +174,7 @@ public class StateTests
         watch.Restart();
         await open.ConsumeAsync(int.MaxValue);
         Assert.True(watch.ElapsedMilliseconds < 100);
+        // A chunk larger than the burst passes on a full bucket.
+        await new L4RateLimiter(1000, 1).ConsumeAsync(4096).AsTask().WaitAsync(TimeSpan.FromSeconds(3));
     }
 }

@@ -2,7 +2,8 @@ namespace WinDivertPoC.Decision;
 
 /// <summary>
 /// Token-bucket limiter. Tokens refill at <c>rateBytesPerSec</c> up to a
-/// burst of <c>rateBytesPerSec * burstMultiplier</c>. A non-positive rate
+/// burst of <c>rateBytesPerSec * burstMultiplier</c>. A chunk larger than the
+/// burst waits for a full bucket and leaves it in debt. A non-positive rate
 /// disables throttling.
 /// </summary>
 public sealed class L4RateLimiter
@@ -30,7 +31,7 @@ public sealed class L4RateLimiter
         while (true)
         {
             Refill();
-            if (_tokens >= bytes)
+            if (_tokens >= Math.Min(bytes, _burst))
             {
                 _tokens -= bytes;
                 return;

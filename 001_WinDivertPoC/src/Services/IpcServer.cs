@@ -46,9 +46,10 @@ namespace WinDivertPoC.Services
         {
             while (!token.IsCancellationRequested)
             {
+                NamedPipeServerStream? pipeServer = null;
                 try
                 {
-                    var pipeServer = CreatePipeServer();
+                    pipeServer = CreatePipeServer();
 
                     await pipeServer.WaitForConnectionAsync(token);
 
@@ -59,10 +60,12 @@ namespace WinDivertPoC.Services
                 }
                 catch (OperationCanceledException)
                 {
+                    pipeServer?.Dispose();
                     break;
                 }
                 catch (Exception ex)
                 {
+                    pipeServer?.Dispose();
                     Logger.Error($"[IPC] Server Loop Error: {ex.Message}");
                     await Task.Delay(1000, token);
                 }

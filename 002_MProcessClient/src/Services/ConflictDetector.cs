@@ -103,11 +103,10 @@ public class ConflictDetector
                     string processNameCheck = process.ProcessName;
 
                     // 遍历已知冲突列表，使用包含匹配
-                    foreach (var (keyword, (displayName, type)) in KnownConflicts)
+                    foreach (var (keyword, (displayName, type)) in KnownConflicts.OrderByDescending(k => k.Key.Length))
                     {
-                        // A process matches only the first keyword its name contains. A short key
-                        // such as "clash" is also contained in "clash-verge", so it can claim a
-                        // process before the longer key is reached.
+                        // A process matches only the first keyword its name contains. Longer keys
+                        // are tried first, so "clash-verge" is not claimed by the shorter "clash".
                         if (processNameCheck.Contains(keyword, StringComparison.OrdinalIgnoreCase))
                         {
                             // Only the first process seen for a display name is kept, and that

@@ -307,7 +307,8 @@ namespace MProcessClient.Services
             }
 
             // Only host, port, user and password are replaced. Every other field from the backend
-            // config is sent back unchanged.
+            // config is sent back unchanged. A refused switch puts the four back.
+            var previous = (_loadedConfig.ProxyHost, _loadedConfig.ProxyPort, _loadedConfig.ProxyUser, _loadedConfig.ProxyPass);
             _loadedConfig.ProxyHost = proxy.ProxyHost;
             _loadedConfig.ProxyPort = proxy.ProxyPort;
             _loadedConfig.ProxyUser = proxy.ProxyUser ?? "";
@@ -335,6 +336,7 @@ namespace MProcessClient.Services
             }
             else
             {
+                (_loadedConfig.ProxyHost, _loadedConfig.ProxyPort, _loadedConfig.ProxyUser, _loadedConfig.ProxyPass) = previous;
                 SetStatus("切换失败: " + response);
             }
         }
@@ -501,7 +503,7 @@ namespace MProcessClient.Services
                         // killed.
                         Parallel.ForEach(procsToKill, new ParallelOptions { MaxDegreeOfParallelism = 5 }, p =>
                         {
-                            CloseAcceleratedProcess(p);
+                            using (p) CloseAcceleratedProcess(p);
                         });
                     });
                 }
@@ -748,7 +750,8 @@ namespace MProcessClient.Services
                 };
                 // Start can return null; in that case nothing is awaited. The wait is capped at 3
                 // s.
-                System.Diagnostics.Process.Start(psi)?.WaitForExit(3000);
+                using var flush = System.Diagnostics.Process.Start(psi);
+                flush?.WaitForExit(3000);
                 Log("DNS 缓存已清理");
             }
             catch (Exception ex)
@@ -812,7 +815,7 @@ namespace MProcessClient.Services
                 foreach (var p in processes)
                 {
                     // Processes that already exited or refuse termination are skipped silently.
-                    try { p.Kill(); } catch { }
+                    try { p.Kill(); } catch { } finally { p.Dispose(); }
                 }
             }
             catch { }

@@ -228,7 +228,7 @@ namespace MProcessClient.Services
                     {
                         // GetDirectoryName returns null for a root path, and then InstallDir
                         // itself is used as the parent.
-                        string parent = Path.GetDirectoryName(installDir) ?? installDir;
+                        string parent = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(installDir)) ?? installDir;
                         expected = Path.Combine(parent, "Nox.exe");
                         if (!File.Exists(expected))
                         {

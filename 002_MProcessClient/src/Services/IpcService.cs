@@ -235,7 +235,7 @@ public class IpcService
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             return BackendEnsureResult.Ok($"后端已启动：{backendPath}");
         }
         catch (Exception ex)
@@ -383,6 +383,7 @@ public class IpcService
                 try
                 {
                     proc.Kill(true);
+                    proc.WaitForExit(timeoutMs);
                 }
                 catch
                 {

@@ -37,7 +37,8 @@ namespace MProcessClient.Services
 
         /// <summary>
         /// An empty collection is returned when the file is missing, unreadable, or holds null or
-        /// invalid JSON. Only read errors raise a status message; bad JSON is dropped silently.
+        /// invalid JSON. Read errors and invalid JSON raise a status message; invalid JSON is first
+        /// copied to process_library.json.bak, so the next save does not lose its entries.
         /// </summary>
         public ObservableCollection<ApplicationItem> LoadProcessLibrary()
         {
@@ -65,7 +66,11 @@ namespace MProcessClient.Services
                             return library;
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        File.Copy(ProcessLibraryPath, ProcessLibraryPath + ".bak", true);
+                        SetStatus($"加载进程库失败: {ex.Message}");
+                    }
                 }
             }
             catch (Exception ex)
@@ -282,10 +287,16 @@ namespace MProcessClient.Services
 
         /// <summary>
         /// Fields are copied onto the existing object so that references and bindings to it see the
-        /// change. ExecutablePath, Status, IsHidden and IsAccelerating are not copied.
+        /// change. ExecutablePath, Status, IsHidden and IsAccelerating are not copied. A renamed
+        /// app that is accelerating moves to its new name in the engine.
         /// </summary>
         public void EditApplication(ApplicationItem original, ApplicationItem updated, ObservableCollection<ApplicationItem> processLibrary)
         {
+            if (original.IsAccelerating && !original.ProcessName.Equals(updated.ProcessName, StringComparison.OrdinalIgnoreCase))
+            {
+                _ = _ipcService.SendCommandAsync($"REMOVE_NAME {original.ProcessName}");
+                _ = _ipcService.SendCommandAsync($"ADD_NAME {updated.ProcessName}");
+            }
             original.DisplayName = updated.DisplayName;
             original.ProcessName = updated.ProcessName;
             original.IconPath = updated.IconPath;

@@ -29,6 +29,7 @@ namespace MProcessClient.Services
                 // 1. 基础扫描: 过滤并提取信息
                 foreach (var p in allSystemProcs)
                 {
+                    using var owned = p;
                     // Any exception for one process, such as it exiting or access being denied,
                     // drops only that process.
                     try
@@ -142,9 +143,9 @@ namespace MProcessClient.Services
                     {
                         AddToGroup(c.InstanceId, c);
                         // Parent Propagation (1-step up)
-                        if (processDetails.TryGetValue(c.Id, out var detail) && detail.Ppid > 0)
+                        if (c.ParentId > 0)
                         {
-                            if (candidateMap.TryGetValue(detail.Ppid, out var pCandidate))
+                            if (candidateMap.TryGetValue(c.ParentId, out var pCandidate))
                             {
                                 if (string.IsNullOrEmpty(pCandidate.InstanceId) && (EmulatorHelper.IsKnownCompanion(pCandidate.Name) || EmulatorHelper.IsEmulatorLauncher(pCandidate.Name)))
                                 {
@@ -170,9 +171,10 @@ namespace MProcessClient.Services
                 {
                     bool matched = false;
                     // 1. 尝试通过父进程匹配
-                    if (processDetails.TryGetValue(p.Id, out var detail) && detail.Ppid > 0)
+                    // ParentId is the WMI parent, or the native one when WMI did not list the process.
+                    if (p.ParentId > 0)
                     {
-                        if (candidateMap.TryGetValue(detail.Ppid, out var parentProc) && !string.IsNullOrEmpty(parentProc.InstanceId))
+                        if (candidateMap.TryGetValue(p.ParentId, out var parentProc) && !string.IsNullOrEmpty(parentProc.InstanceId))
                         {
                             p.InstanceId = parentProc.InstanceId;
                             AddToGroup(p.InstanceId, p);

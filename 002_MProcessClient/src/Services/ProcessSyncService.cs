@@ -149,7 +149,7 @@ public class ProcessSyncService
         var acceleratedProcesses = processes.Where(p => {
             if (ignoredProcesses.Contains(p.Name)) return false;
             // 已手动停止的 PID 在 ShowBackground 模式下不再重新出现
-            if (_removedPids.Count > 0 && _removedPids.Contains(p.Id)) return false;
+            lock (_removedPids) if (_removedPids.Contains(p.Id)) return false;
             return true;
         }).ToList();
 
@@ -389,10 +389,13 @@ public class ProcessSyncService
                     }
 
                     // 非强制刷新周期内，沿用上一轮同一进程、同一代理的显示结果，避免状态"闪烁"
+                    // Only a finished lookup (its result is in _ipCache) is carried over. A pending or
+                    // failed one is not, so the lookup below runs again for this object.
                     if (_forceIpRefreshCycles <= 0)
                     {
                         var previous = AllProcesses?.FirstOrDefault(x => x.Id == p.Id);
-                        if (previous != null && previous.AssignedProxyInfo == p.AssignedProxyInfo && !string.IsNullOrEmpty(previous.DisplayProxyInfo))
+                        if (previous != null && previous.AssignedProxyInfo == p.AssignedProxyInfo && !string.IsNullOrEmpty(previous.DisplayProxyInfo) &&
+                            _ipCache.ContainsKey(prInfo ?? ""))
                         {
                             p.DisplayProxyInfo = previous.DisplayProxyInfo;
                             p.DisplayLocation = previous.DisplayLocation;
@@ -734,13 +737,13 @@ public class ProcessSyncService
             foreach (var child in groupToRemove.Children)
             {
                 allPidsToKill.Add(child.Id);
-                _removedPids.Add(child.Id);
+                lock (_removedPids) _removedPids.Add(child.Id);
             }
         }
         else
         {
             allPidsToKill.Add(targetProcess.Id);
-            _removedPids.Add(targetProcess.Id);
+            lock (_removedPids) _removedPids.Add(targetProcess.Id);
         }
 
         SetStatus($"正在停止 {targetProcess.Name} 及其关联进程...");
@@ -752,7 +755,7 @@ public class ProcessSyncService
             // REMOVE_PID is sent either way.
             try
             {
-                System.Diagnostics.Process.GetProcessById(pid).Kill();
+                using (var proc = System.Diagnostics.Process.GetProcessById(pid)) proc.Kill();
                 Log($"已关闭进程 PID={pid}");
             }
             catch { }
@@ -774,7 +777,7 @@ public class ProcessSyncService
             await Task.Delay(5000);
             foreach (var pid in allPidsToKill)
             {
-                _removedPids.Remove(pid);
+                lock (_removedPids) _removedPids.Remove(pid);
             }
         });
     }
@@ -788,7 +791,7 @@ public class ProcessSyncService
         // refreshes, and ignores failures.
         try
         {
-            System.Diagnostics.Process.GetProcessById(pid).Kill();
+            using (var proc = System.Diagnostics.Process.GetProcessById(pid)) proc.Kill();
             Log($"已关闭进程 PID={pid}");
         }
         catch { }
