@@ -1,6 +1,6 @@
 // Example: loads telemetry options, encrypts one host into an event and logs one line, as the
 // client's TelemetryService does.
-// Usage: dotnet run --project 003_WindowsTelemetry/example -- <options.json> <host> <log folder>
+// Usage: dotnet run --project WindowsTelemetry/example -- <options.json> <host> <log folder>
 using System.Text.Json;
 using WindowsTelemetry;
 
