@@ -54,11 +54,11 @@ public class LocalProxyListener
         }
         _activeClients.Clear();
 
-        foreach (var kv in _activeUpstreams.Values)
+        foreach (var upstream in _activeUpstreams.Values)
         {
             try
             {
-                kv.Close();
+                upstream.Close();
             }
             catch { }
         }
@@ -214,9 +214,9 @@ public class LocalProxyListener
                 // Rule precedence when global proxy is off: source-port rule, then instance id,
                 // then pid, then process name. With global proxy on, all of these are skipped and
                 // the config default below applies.
-                if (!globalProxyEnabled && _state.PortToUpstreamProxy.TryGetValue(srcPort, out var tray))
+                if (!globalProxyEnabled && _state.PortToUpstreamProxy.TryGetValue(srcPort, out var portRule))
                 {
-                    matchedRule = tray;
+                    matchedRule = portRule;
                 }
                 else if (!globalProxyEnabled && identity != null)
                 {
@@ -529,11 +529,6 @@ public class LocalProxyListener
             client.NoDelay = true;
             await client.ConnectAsync(host, port, cancellationToken);
             return client;
-        }
-        catch (OperationCanceledException)
-        {
-            client.Close();
-            return null;
         }
         catch
         {

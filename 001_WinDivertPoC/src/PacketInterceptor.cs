@@ -152,16 +152,16 @@ namespace WinDivertPoC
             }
 
             var sb = new StringBuilder();
-            var wk = new[] { 3389, 5900, 5938, 3008, 3010 };
-            var wkSb = new StringBuilder();
-            var wkUdpSb = new StringBuilder();
+            var excludedPorts = new[] { 3389, 5900, 5938, 3008, 3010 };
+            var tcpExclusions = new StringBuilder();
+            var udpExclusions = new StringBuilder();
             // 构造排除 WK 端口的过滤子句
-            foreach (var id in wk) 
+            foreach (var port in excludedPorts) 
             { 
                 // Each port adds two clauses. Example: 3389 adds " and udp.SrcPort != 3389 and
                 // udp.DstPort != 3389"; only the UDP clauses enter the filter.
-                wkSb.Append($" and tcp.SrcPort != {id} and tcp.DstPort != {id}"); 
-                wkUdpSb.Append($" and udp.SrcPort != {id} and udp.DstPort != {id}"); 
+                tcpExclusions.Append($" and tcp.SrcPort != {port} and tcp.DstPort != {port}"); 
+                udpExclusions.Append($" and udp.SrcPort != {port} and udp.DstPort != {port}"); 
             }
 
             // 主过滤器：拦截出站 IPv4、远程、非本机目标的流量
@@ -174,7 +174,7 @@ namespace WinDivertPoC
             sb.Append(" or ");
             // UDP 叠加 WK 端口排除
             sb.Append(" ( udp");
-            sb.Append(wkUdpSb.ToString());
+            sb.Append(udpExclusions.ToString());
             sb.Append(" ) ");
             // MagicIP
             sb.Append(" or ");
@@ -248,7 +248,6 @@ namespace WinDivertPoC
             // 将 WinDivertAddress 移出循环，循环内复用。
             var addressInfo = new WinDivert.WinDivertAddress();
             uint recvLen = 0;
-            uint sendLen = 0;
 
             for (int i = 0; i < bufferSize; ++i) Marshal.WriteByte(packetBuffer, i, 0);
             _isRunning = true;
@@ -279,7 +278,7 @@ namespace WinDivertPoC
 
                             if (protocol == 6) HandleTcp(_handle, packetBuffer, ref addressInfo, recvLen, header);
                             else if (protocol == 17) HandleUdp(_handle, packetBuffer, ref addressInfo, recvLen, header);
-                            else WinDivert.WinDivertSend(_handle, packetBuffer, recvLen, out sendLen, ref addressInfo);
+                            else WinDivert.WinDivertSend(_handle, packetBuffer, recvLen, out _, ref addressInfo);
 
                             sw.Stop();
                             // Any packet taking over 10 ms on the capture thread is logged.
@@ -331,7 +330,7 @@ namespace WinDivertPoC
             // Too short for a TCP header: reinjected unchanged.
             if (header < 20 || length < header + 20)
             {
-                WinDivert.WinDivertSend(handle, packet, length, out uint shortSent, ref address);
+                WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
 
@@ -346,7 +345,7 @@ namespace WinDivertPoC
             // 非 Outbound 流量立即放行
             if (!address.Outbound)
             {
-                WinDivert.WinDivertSend(handle, packet, length, out uint p2, ref address);
+                WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
 
@@ -366,7 +365,7 @@ namespace WinDivertPoC
                     address.Outbound = false; // 回程必须转为 Inbound
                     WinDivert.WinDivertHelperCalcChecksums(packet, length, ref address, 0);
                 }
-                WinDivert.WinDivertSend(handle, packet, length, out uint p1, ref address);
+                WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
 
@@ -499,7 +498,7 @@ namespace WinDivertPoC
 
             if (!effectiveIsTarget)
             {
-                WinDivert.WinDivertSend(handle, packet, length, out uint p3, ref address);
+                WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
             if (!DnsRoutingPolicy.IsValid(upstream))
@@ -507,7 +506,7 @@ namespace WinDivertPoC
                 // Without a usable upstream the packet passes through, unless
                 // direct connections are blocked or global proxy mode is on.
                 if (!_state.BlockDirectConnect && !localGlobalProxyEnabled)
-                    WinDivert.WinDivertSend(handle, packet, length, out uint p5, ref address);
+                    WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
             var captured = new ConnectionSession
@@ -533,7 +532,7 @@ namespace WinDivertPoC
             // Addresses and ports changed, so the IP and TCP checksums must be recomputed before
             // sending.
             WinDivert.WinDivertHelperCalcChecksums(packet, length, ref address, 0);
-            WinDivert.WinDivertSend(handle, packet, length, out uint p4, ref address);
+            WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
         }
 
 
@@ -545,7 +544,7 @@ namespace WinDivertPoC
             // check.
             if (header < 20 || length < header + 8)
             {
-                WinDivert.WinDivertSend(handle, packet, length, out uint invalid, ref address);
+                WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
                 return;
             }
             int dstPort = (Marshal.ReadByte(packet, header + 2) << 8) | Marshal.ReadByte(packet, header + 3);
@@ -581,7 +580,7 @@ namespace WinDivertPoC
             if (dstPort == 53 && TryHandleDns(handle, packet, address, length, allowDefer))
                 return;
 
-            WinDivert.WinDivertSend(handle, packet, length, out uint p, ref address);
+            WinDivert.WinDivertSend(handle, packet, length, out _, ref address);
         }
 
         private bool TryHandleDns(IntPtr handle, IntPtr buffer, WinDivert.WinDivertAddress address, uint length,
@@ -599,11 +598,10 @@ namespace WinDivertPoC
             // through the proxy.
             if (_dnsBootstrap.IsProbe(dnsQueryId, resolver)) return false;
             _dnsBootstrap.ObserveResolver(resolver);
-            string? bootstrapRoot;
             // Names matched by the bootstrap pass through unresolved by the proxy, so a proxy host
             // name can resolve without needing that proxy.
             if (_dnsBootstrap.TryGetRoot(
-                    _state, ProxyConfig.Current, question.Domain, out bootstrapRoot))
+                    _state, ProxyConfig.Current, question.Domain, out _))
                 return false;
 
             ProcessIdentity? owner = null;
@@ -914,7 +912,7 @@ namespace WinDivertPoC
                 // Only a previous session in phase 2, or in phase 0 captured at least 10000 ms
                 // ago, may be replaced. Any other phase keeps the port and the new packet is
                 // dropped by the caller.
-                if (phase != 2 &&
+                if (phase != ConnectionSession.LifecycleFinalized &&
                     (phase != 0 ||
                      Environment.TickCount64 - previous.CapturedAt < 10000))
                     return false;

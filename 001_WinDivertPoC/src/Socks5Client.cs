@@ -8,7 +8,7 @@ using WinDivertPoC.Utils;
 namespace WinDivertPoC
 {
     /// <summary>
-    /// SOCKS5 客户端实现 - 优化版
+    /// SOCKS5 客户端实现
     /// </summary>
     public class Socks5Client
     {
@@ -83,7 +83,7 @@ namespace WinDivertPoC
                 if (System.Net.IPAddress.TryParse(targetHost, out var ip))
                 {
                     // IPv4 or IPv6 literal
-                    if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
                         connectReq = new byte[10];
                         connectReq[0] = 0x05;

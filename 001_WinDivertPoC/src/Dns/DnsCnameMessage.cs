@@ -39,7 +39,7 @@ internal static class DnsCnameMessage
             int offset = 12;
             var question = ReadName(message, ref offset);
             if (!string.Equals(question, host.Trim().TrimEnd('.'), StringComparison.OrdinalIgnoreCase) ||
-                Read16(message, offset) != 1 || Read16(message, offset + 2) != 1)
+                Read16(message, offset) != 1 || Read16(message, offset + 2) != DnsMessage.ClassInternet)
                 return false;
             offset += 4;
             var found = new List<Alias>();
@@ -51,7 +51,7 @@ internal static class DnsCnameMessage
                 int length = Read16(message, offset + 8);
                 offset += 10;
                 if (offset + length > message.Length) return false;
-                if (type == 5 && cls == 1)
+                if (type == 5 && cls == DnsMessage.ClassInternet)
                 {
                     int target = offset;
                     found.Add(new Alias(owner, ReadName(message, ref target), ttl));

@@ -83,7 +83,7 @@ internal static class DnsMessage
     }
 
     internal static byte[] CreateResponse(ReadOnlySpan<byte> query,
-        Func<string, string>? getFakeIp = null, ushort responseCode = 0)
+        Func<string, string>? getFakeIp = null, ushort responseCode = ResponseCode.NoError)
     {
         if (!TryReadQuestion(query, out var asked))
         {
@@ -92,7 +92,7 @@ internal static class DnsMessage
         }
 
         // Only NOERROR queries of type A and class IN get a fake answer.
-        var add = responseCode == 0 && asked is { Type: 1, Class: 1 } && getFakeIp is not null;
+        var add = responseCode == ResponseCode.NoError && asked is { Type: 1, Class: ClassInternet } && getFakeIp is not null;
         // The answer is 16 bytes: name pointer 2, type 2, class 2, TTL 4, RDLENGTH 2 and address
         // 4.
         var response = new byte[asked.End + (add ? 16 : 0)];
@@ -110,7 +110,7 @@ internal static class DnsMessage
             // 0xc00c is a compression pointer to offset 12, the question name.
             Write16(response, offset, 0xc00c);
             Write16(response, offset + 2, 1);
-            Write16(response, offset + 4, 1);
+            Write16(response, offset + 4, ClassInternet);
             BinaryPrimitives.WriteUInt32BigEndian(response.AsSpan(offset + 6), 60);
             Write16(response, offset + 10, 4);
             // IPAddress.Parse throws on text that is not an address. An IPv6 result throws below.

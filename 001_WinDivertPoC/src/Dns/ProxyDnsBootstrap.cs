@@ -289,7 +289,7 @@ internal sealed class ProxyDnsBootstrap : IAsyncDisposable
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { root };
         var current = root;
         // Start from the five-minute ceiling; each CNAME hop can only lower the chain's TTL.
-        uint minimumTtl = 300;
+        uint minimumTtl = MaximumAliasTtl;
         int links = 0;
         try
         {

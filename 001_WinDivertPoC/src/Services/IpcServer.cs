@@ -267,23 +267,23 @@ namespace WinDivertPoC.Services
                         // 格式: ADD_INSTANCE_RULE <条码> <代理IP> <端口> [用户名] [密码]
                         if (parts.Length > 3 && int.TryParse(parts[3], out int instPort))
                         {
-                            var passVal = parts[1];       // 条码
-                            var userVal = parts[2];       // 代理IP
-                            var hostVal = parts.Length > 4 ? parts[4] : null; // 用户名
+                            var instanceId = parts[1];       // 条码
+                            var instHost = parts[2];       // 代理IP
+                            var instUser = parts.Length > 4 ? parts[4] : null; // 用户名
                             var instPass = parts.Length > 5 ? parts[5] : null;
 
                             if (_state.PrepareProxyHostAsync != null)
-                                await _state.PrepareProxyHostAsync(userVal, token).ConfigureAwait(false);
+                                await _state.PrepareProxyHostAsync(instHost, token).ConfigureAwait(false);
 
                             // 条码 -> 代理IP:端口
-                            _state.InstanceIdRules[passVal] = new ProxyRule 
+                            _state.InstanceIdRules[instanceId] = new ProxyRule 
                             { 
-                                Host = userVal,           // 代理 IP
+                                Host = instHost,           // 代理 IP
                                 Port = instPort,          // 端口
-                                Username = hostVal,
+                                Username = instUser,
                                 Password = instPass 
                             };
-                            Logger.Info($"[IPC] InstanceId Rule Added: {passVal} -> {userVal}:{instPort} (Auth: {!string.IsNullOrEmpty(hostVal)})");
+                            Logger.Info($"[IPC] InstanceId Rule Added: {instanceId} -> {instHost}:{instPort} (Auth: {!string.IsNullOrEmpty(instUser)})");
                             Logger.Info($"[IPC] Total InstanceId Rules: {_state.InstanceIdRules.Count}");
                             
                             // 调试：打印所有 InstanceIdRules
