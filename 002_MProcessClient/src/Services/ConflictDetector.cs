@@ -100,14 +100,14 @@ public class ConflictDetector
                 // the scan is skipped without ending the loop.
                 try
                 {
-                    string processNameCheck = process.ProcessName;
+                    string processName = process.ProcessName;
 
                     // 遍历已知冲突列表，使用包含匹配
                     foreach (var (keyword, (displayName, type)) in KnownConflicts.OrderByDescending(k => k.Key.Length))
                     {
                         // A process matches only the first keyword its name contains. Longer keys
                         // are tried first, so "clash-verge" is not claimed by the shorter "clash".
-                        if (processNameCheck.Contains(keyword, StringComparison.OrdinalIgnoreCase))
+                        if (processName.Contains(keyword, StringComparison.OrdinalIgnoreCase))
                         {
                             // Only the first process seen for a display name is kept, and that
                             // process supplies the recorded ProcessName and ProcessId.
@@ -117,7 +117,7 @@ public class ConflictDetector
                                 {
                                     Name = displayName,
                                     Type = type,
-                                    ProcessName = processNameCheck,
+                                    ProcessName = processName,
                                     ProcessId = process.Id,
                                     Suggestion = GetSuggestion(type, displayName)
                                 });
@@ -147,7 +147,7 @@ public class ConflictDetector
         {
             // Only TCP listeners are checked; a UDP socket on the port is not seen.
             var activeConnections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
-            var isInUse = System.Linq.Enumerable.Any(activeConnections, ep => ep.Port == port);
+            var isInUse = activeConnections.Any(ep => ep.Port == port);
 
             // Free port returns null at once, without starting netstat.
             if (!isInUse) return null;
@@ -191,7 +191,7 @@ public class ConflictDetector
                                 var ownerProc = Process.GetProcessById(ownerPid);
                                 // A listener owned by one of this program's own names is not a
                                 // conflict, so a restart can reuse the port.
-                                if (System.Linq.Enumerable.Any(myProcessNames, name => ownerProc.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                                if (myProcessNames.Any(name => ownerProc.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     // 是自己的进程（可能刚重启慢了没完全退出），视为安全，不算冲突
                                     return null; 

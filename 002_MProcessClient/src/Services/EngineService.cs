@@ -225,10 +225,10 @@ namespace MProcessClient.Services
                     // 检查后端是否已有此规则
                     if (!backendRules.Contains(item.ProcessName) && !backendRules.Contains(baseName))
                     {
-                        var result2 = await _ipcService.SendCommandAsync("ADD_NAME " + item.ProcessName);
+                        var addResult = await _ipcService.SendCommandAsync("ADD_NAME " + item.ProcessName);
                         // A reply containing "Exist" also counts, so a rule the backend already
                         // had is counted as synced. Failed adds are left out of the rule count.
-                        if (result2 != null && (result2.Contains("OK") || result2.Contains("Exist")))
+                        if (addResult != null && (addResult.Contains("OK") || addResult.Contains("Exist")))
                         {
                             syncCount++;
                             backendRules.Add(item.ProcessName);

@@ -134,12 +134,12 @@ namespace MProcessClient.Services
                                             // Candidates are tried in the order root, Player, then
                                             // bin. The subfolders are tried only when the root
                                             // file does not exist.
-                                            string candidate1 = Path.Combine(installLocation, exeName);
-                                            if (File.Exists(candidate1))
+                                            string rootCandidate = Path.Combine(installLocation, exeName);
+                                            if (File.Exists(rootCandidate))
                                             {
                                                 // If this path is already listed, found stays false
                                                 // and the next executable name is tried.
-                                                if (!scannedPaths.Contains(candidate1))
+                                                if (!scannedPaths.Contains(rootCandidate))
                                                 {
                                                     // Only a root-folder hit keeps the registry icon.
                                                     // Player and bin hits use the executable itself as
@@ -148,46 +148,46 @@ namespace MProcessClient.Services
                                                     {
                                                         DisplayName = displayName,
                                                         InstallLocation = installLocation,
-                                                        MainExecutablePath = candidate1,
-                                                        DisplayIcon = string.IsNullOrEmpty(displayIcon) ? candidate1 : displayIcon
+                                                        MainExecutablePath = rootCandidate,
+                                                        DisplayIcon = string.IsNullOrEmpty(displayIcon) ? rootCandidate : displayIcon
                                                     });
-                                                    scannedPaths.Add(candidate1);
+                                                    scannedPaths.Add(rootCandidate);
                                                     found = true;
                                                 }
                                             }
                                             else
                                             {
-                                                string candidate2 = Path.Combine(installLocation, "Player", exeName);
-                                                if (File.Exists(candidate2))
+                                                string playerCandidate = Path.Combine(installLocation, "Player", exeName);
+                                                if (File.Exists(playerCandidate))
                                                 {
-                                                    if (!scannedPaths.Contains(candidate2))
+                                                    if (!scannedPaths.Contains(playerCandidate))
                                                     {
                                                         results.Add(new InstalledAppInfo
                                                         {
                                                             DisplayName = displayName,
                                                             InstallLocation = installLocation,
-                                                            MainExecutablePath = candidate2,
-                                                            DisplayIcon = candidate2
+                                                            MainExecutablePath = playerCandidate,
+                                                            DisplayIcon = playerCandidate
                                                         });
-                                                        scannedPaths.Add(candidate2);
+                                                        scannedPaths.Add(playerCandidate);
                                                         found = true;
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    string candidate3 = Path.Combine(installLocation, "bin", exeName);
-                                                    if (File.Exists(candidate3))
+                                                    string binCandidate = Path.Combine(installLocation, "bin", exeName);
+                                                    if (File.Exists(binCandidate))
                                                     {
-                                                        if (!scannedPaths.Contains(candidate3))
+                                                        if (!scannedPaths.Contains(binCandidate))
                                                         {
                                                             results.Add(new InstalledAppInfo
                                                             {
                                                                 DisplayName = displayName,
                                                                 InstallLocation = installLocation,
-                                                                MainExecutablePath = candidate3,
-                                                                DisplayIcon = candidate3
+                                                                MainExecutablePath = binCandidate,
+                                                                DisplayIcon = binCandidate
                                                             });
-                                                            scannedPaths.Add(candidate3);
+                                                            scannedPaths.Add(binCandidate);
                                                             found = true;
                                                         }
                                                     }

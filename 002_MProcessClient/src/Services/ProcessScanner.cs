@@ -93,19 +93,19 @@ namespace MProcessClient.Services
                         };
                         
                         // 尝试获取模拟器实例ID
-                        string iId = EmulatorHelper.GetEmulatorInstanceId(model.Name, cmd);
-                        if (string.IsNullOrEmpty(iId)) 
+                        string instanceId = EmulatorHelper.GetEmulatorInstanceId(model.Name, cmd);
+                        if (string.IsNullOrEmpty(instanceId)) 
                         {
-                            iId = EmulatorHelper.TryGetInstanceIdFromTitle(model.Name, model.MainWindowTitle);
+                            instanceId = EmulatorHelper.TryGetInstanceIdFromTitle(model.Name, model.MainWindowTitle);
                         }
 
-                        if (!string.IsNullOrEmpty(iId))
+                        if (!string.IsNullOrEmpty(instanceId))
                         {
-                            model.InstanceId = iId;
+                            model.InstanceId = instanceId;
                             // 如果窗口标题为空 设置友好的实例ID标题
-                            if (string.IsNullOrEmpty(model.MainWindowTitle) || model.MainWindowTitle == @"窗口: " + iId)
+                            if (string.IsNullOrEmpty(model.MainWindowTitle) || model.MainWindowTitle == @"窗口: " + instanceId)
                             {
-                                model.MainWindowTitle = "窗口: " + iId;
+                                model.MainWindowTitle = "窗口: " + instanceId;
                             }
                         }
                         else if (EmulatorHelper.IsEmulatorLauncher(model.Name) || EmulatorHelper.IsKnownCompanion(model.Name))
@@ -145,12 +145,12 @@ namespace MProcessClient.Services
                         // Parent Propagation (1-step up)
                         if (c.ParentId > 0)
                         {
-                            if (candidateMap.TryGetValue(c.ParentId, out var pCandidate))
+                            if (candidateMap.TryGetValue(c.ParentId, out var parentCandidate))
                             {
-                                if (string.IsNullOrEmpty(pCandidate.InstanceId) && (EmulatorHelper.IsKnownCompanion(pCandidate.Name) || EmulatorHelper.IsEmulatorLauncher(pCandidate.Name)))
+                                if (string.IsNullOrEmpty(parentCandidate.InstanceId) && (EmulatorHelper.IsKnownCompanion(parentCandidate.Name) || EmulatorHelper.IsEmulatorLauncher(parentCandidate.Name)))
                                 {
-                                    pCandidate.InstanceId = c.InstanceId;
-                                    AddToGroup(c.InstanceId, pCandidate);
+                                    parentCandidate.InstanceId = c.InstanceId;
+                                    AddToGroup(c.InstanceId, parentCandidate);
                                 }
                             }
                         }

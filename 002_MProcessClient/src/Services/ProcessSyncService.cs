@@ -235,7 +235,7 @@ public class ProcessSyncService
             if (instAssignment != null)
             {
                 var assignment = $"{instAssignment.Host}:{instAssignment.Port}";
-                var host_port = string.IsNullOrEmpty(instAssignment.Username) 
+                var hostPort = string.IsNullOrEmpty(instAssignment.Username) 
                     ? assignment 
                     : $"{instAssignment.Username}@{instAssignment.Host}:{instAssignment.Port}";
 
@@ -248,7 +248,7 @@ public class ProcessSyncService
                     // traffic meets the new rule.
                     if (!_sentInstanceRules.TryGetValue(p.InstanceId, out var lastSentKey) || lastSentKey != instKey)
                     {
-                        Log($"[Auto] 实例 {p.InstanceId} 代理规则{(lastSentKey == null ? "(新建)" : "变更")} -> {host_port}，追发规则并清空缓存");
+                        Log($"[Auto] 实例 {p.InstanceId} 代理规则{(lastSentKey == null ? "(新建)" : "变更")} -> {hostPort}，追发规则并清空缓存");
                         // 注入该实例的实际网络代理规则
                         var instCmd = $"ADD_INSTANCE_RULE {p.InstanceId} {instAssignment.Host} {instAssignment.Port} {instAssignment.Username} {instAssignment.Password}";
                         await _ipcService.SendCommandAsync(instCmd);
@@ -272,7 +272,7 @@ public class ProcessSyncService
                     await SendPidRuleIfChangedAsync(pidToProxy, pid, instAssignment.Host, instAssignment.Port, instAssignment.Username, instAssignment.Password, $"instance:{p.InstanceId}");
                 }
 
-                p.AssignedProxyInfo = host_port;
+                p.AssignedProxyInfo = hostPort;
                 p.AssignedProxyUser = instAssignment.Username;
                 p.AssignedProxyPass = instAssignment.Password;
                 p.IsAccelerated = true;
@@ -307,16 +307,16 @@ public class ProcessSyncService
 
                 if (instAssignment != null)
                 {
-                    string host_port;
+                    string hostPort;
                     if (string.IsNullOrEmpty(instAssignment.Username)) {
-                        host_port = $"{instAssignment.Host}:{instAssignment.Port}";
+                        hostPort = $"{instAssignment.Host}:{instAssignment.Port}";
                     } else {
-                        host_port = $"{instAssignment.Username}@{instAssignment.Host}:{instAssignment.Port}";
+                        hostPort = $"{instAssignment.Username}@{instAssignment.Host}:{instAssignment.Port}";
                     }
 
                     await SendPidRuleIfChangedAsync(pidToProxy, p.Id, instAssignment.Host, instAssignment.Port, instAssignment.Username, instAssignment.Password, $"process:{p.Name}");
 
-                    p.AssignedProxyInfo = host_port;
+                    p.AssignedProxyInfo = hostPort;
                     p.AssignedProxyUser = instAssignment.Username;
                     p.AssignedProxyPass = instAssignment.Password;
                     p.IsAccelerated = true;
@@ -446,18 +446,18 @@ public class ProcessSyncService
             // This pass covers the main PID and its ExtraPids and skips anything already in
             // processedPids. PIDs that have a proxy get ADD_PID_RULE. PIDs without one get
             // REMOVE_PID_RULE, but only if a rule was sent for them before.
-            var prInfoForRemoval = p.AssignedProxyInfo ?? "";
+            var assignedProxyInfo = p.AssignedProxyInfo ?? "";
             // 已分配代理的进程下发 PID 规则，否则撤销此前下发过的规则
-            bool hasAnyAssignment = p.IsAccelerated && !string.IsNullOrEmpty(prInfoForRemoval);
+            bool hasAnyAssignment = p.IsAccelerated && !string.IsNullOrEmpty(assignedProxyInfo);
             foreach (var pid in childPids)
             {
                 if (processedPids.Contains(pid)) continue;
 
                 if (hasAnyAssignment)
                 {
-                    if (!prInfoForRemoval.Contains(":")) continue;
+                    if (!assignedProxyInfo.Contains(":")) continue;
 
-                    var proxyPart = prInfoForRemoval;
+                    var proxyPart = assignedProxyInfo;
                     // The "user@" part is dropped and only host and port are read from the string.
                     // Credentials come from AssignedProxyUser/Pass instead.
                     if (proxyPart.Contains('@')) proxyPart = proxyPart.Substring(proxyPart.IndexOf('@') + 1);
@@ -614,9 +614,9 @@ public class ProcessSyncService
             if (parts.Length == 2)
             {
                 host = parts[0];
-                if (int.TryParse(parts[1], out int p_port))
+                if (int.TryParse(parts[1], out int parsedPort))
                 {
-                    port = p_port;
+                    port = parsedPort;
                 }
             }
 
