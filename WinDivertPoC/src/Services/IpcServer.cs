@@ -360,7 +360,7 @@ namespace WinDivertPoC.Services
                         
                     case "STOP":
                         Logger.Info("[IPC] STOP command received.");
-                        Program._exitEvent.Set();
+                        Program.ExitEvent.Set();
                         return "OK";
                         
                     case "GET_RULES":
