@@ -180,7 +180,9 @@ public class OwnershipTests
             pid => new ProcessIdentity(pid, 500, "p.exe"), _ => "", () => Interlocked.Read(ref _now),
             () => throw new UnauthorizedAccessException());
         cache.Start();
-        await Task.Delay(300);
-        Assert.True(cache.TryGetTcpOwner(local, 4000, IPAddress.Parse("203.0.113.5"), 443, out _));
+        bool Owned() => cache.TryGetTcpOwner(local, 4000, IPAddress.Parse("203.0.113.5"), 443, out _);
+        for (long deadline = Environment.TickCount64 + 5000; !Owned() && Environment.TickCount64 < deadline;)
+            await Task.Delay(20);
+        Assert.True(Owned());
     }
 }
