@@ -116,7 +116,7 @@ namespace MProcessClient.Services
         {
             var result = new AutoStartResult();
 
-            await Task.Delay(100); // ★ 等待窗口渲染完成
+            await Task.Delay(100); // 等待窗口渲染完成
 
             InitStatusChanged?.Invoke("正在连接代理引擎...");
 

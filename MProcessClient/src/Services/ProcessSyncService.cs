@@ -293,32 +293,32 @@ public class ProcessSyncService
                 // Per-application assignments use the "proc:" prefix so they cannot collide with
                 // instance IDs in the same store.
                 var procKey = $"proc:{p.Name}";
-                var instAssignment = ProxyAssignmentStore.Instance.GetAssignment(procKey);
+                var appAssignment = ProxyAssignmentStore.Instance.GetAssignment(procKey);
 
                 // 如果没有找到配置，且是首次发现该进程且引擎已启动，则自动分配代理
-                if (instAssignment == null && availableProxies != null && availableProxies.Count > 0 && proxyRunning)
+                if (appAssignment == null && availableProxies != null && availableProxies.Count > 0 && proxyRunning)
                 {
                     var autoProxy = availableProxies[_autoAssignIndex % availableProxies.Count];
                     _autoAssignIndex++;
                     ProxyAssignmentStore.Instance.SetAssignment(procKey, autoProxy);
                     Log($"[Auto-Assign] 新应用 {p.Name} 自动分配代理: {autoProxy.DisplayName}");
-                    instAssignment = ProxyAssignmentStore.Instance.GetAssignment(procKey);
+                    appAssignment = ProxyAssignmentStore.Instance.GetAssignment(procKey);
                 }
 
-                if (instAssignment != null)
+                if (appAssignment != null)
                 {
                     string hostPort;
-                    if (string.IsNullOrEmpty(instAssignment.Username)) {
-                        hostPort = $"{instAssignment.Host}:{instAssignment.Port}";
+                    if (string.IsNullOrEmpty(appAssignment.Username)) {
+                        hostPort = $"{appAssignment.Host}:{appAssignment.Port}";
                     } else {
-                        hostPort = $"{instAssignment.Username}@{instAssignment.Host}:{instAssignment.Port}";
+                        hostPort = $"{appAssignment.Username}@{appAssignment.Host}:{appAssignment.Port}";
                     }
 
-                    await SendPidRuleIfChangedAsync(pidToProxy, p.Id, instAssignment.Host, instAssignment.Port, instAssignment.Username, instAssignment.Password, $"process:{p.Name}");
+                    await SendPidRuleIfChangedAsync(pidToProxy, p.Id, appAssignment.Host, appAssignment.Port, appAssignment.Username, appAssignment.Password, $"process:{p.Name}");
 
                     p.AssignedProxyInfo = hostPort;
-                    p.AssignedProxyUser = instAssignment.Username;
-                    p.AssignedProxyPass = instAssignment.Password;
+                    p.AssignedProxyUser = appAssignment.Username;
+                    p.AssignedProxyPass = appAssignment.Password;
                     p.IsAccelerated = true;
                     if (string.IsNullOrEmpty(p.DisplayProxyInfo)) p.DisplayProxyInfo = "";
                     // PID_RULE 已下发后，必须在本轮记入 processedPids，
